@@ -7,6 +7,7 @@ namespace BBOutlinedGradientTextEffect
     using System.Linq;
     using PaintDotNet;
     using PaintDotNet.Clipboard;
+    using PaintDotNet.Direct2D1;
     using PaintDotNet.DirectWrite;
     using PaintDotNet.Drawing;
     using PaintDotNet.Effects;
@@ -15,6 +16,15 @@ namespace BBOutlinedGradientTextEffect
     using PaintDotNet.IndirectUI;
     using PaintDotNet.PropertySystem;
     using PaintDotNet.Rendering;
+
+    public class PluginSupportInfo : IPluginSupportInfo
+    {
+        public string Author => "ElvoZa";
+        public string Copyright => "Copyright ©2022 by ElvoZa";
+        public string DisplayName => BBOutlinedGradientTextEffectPlugin.StaticName;
+        public Version Version => new Version(6, 0);
+        public Uri WebsiteUri => new Uri("https://www.getpaint.net/redirect/plugins.html");
+    }
 
     [PluginSupportInfo(typeof(PluginSupportInfo), DisplayName = "Outlined / Gradient Text")]
     public class BBOutlinedGradientTextEffectPlugin : PropertyBasedGpuDrawingEffect
@@ -42,6 +52,11 @@ namespace BBOutlinedGradientTextEffect
         public static string StaticName => "Outlined / Gradient Text";
         public static Image StaticIcon => new Bitmap(typeof(BBOutlinedGradientTextEffectPlugin), "BBOutlinedGradientText.png");
         public static string SubmenuName => "Text Formations";
+
+        public BBOutlinedGradientTextEffectPlugin()
+            : base(StaticName, StaticIcon, SubmenuName, new GpuDrawingEffectOptions() { IsConfigurable = true })
+        {
+        }
 
         protected override PropertyCollection OnCreatePropertyCollection()
         {
@@ -280,6 +295,65 @@ namespace BBOutlinedGradientTextEffect
             }
 
             base.OnSetToken(token);
+        }
+
+        protected override void OnDraw(PaintDotNet.Direct2D1.IDeviceContext deviceContext)
+        {
+            deviceContext.Clear();
+            if (this.retainBg)
+            {
+                deviceContext.DrawImage(this.Environment.SourceImage);
+            }
+
+            RectInt32 selection = this.Environment.Selection.RenderBounds;
+            IDirectWriteFactory dwFactory = this.Environment.DirectWriteFactory;
+            using ITextFormat textFormat = dwFactory.CreateTextFormat(this.fontName, null, this.bold ? FontWeight.Bold : FontWeight.Normal, this.ital ? PaintDotNet.DirectWrite.FontStyle.Italic : PaintDotNet.DirectWrite.FontStyle.Normal, FontStretch.Normal, this.fontSize);
+            using ITextLayout textLayout = dwFactory.CreateTextLayout(this.text2Render, textFormat, selection.Width, selection.Height);
+            textLayout.TextAlignment = TextAlignment.Center;
+            textLayout.ParagraphAlignment = ParagraphAlignment.Center;
+            using IGeometry textGeometry = this.Environment.Direct2DFactory.CreateGeometryFromTextLayout(textLayout, new Point2Float(selection.X, selection.Y));
+            RectFloat r = textGeometry.GetBounds();
+
+            if (this.MakeGradient)
+            {
+                GradientStop[] stops = { new GradientStop(0, this.gradientFromColor), new GradientStop(1, this.gradientToColor) };
+                using IGradientStopCollection stopCollection = deviceContext.CreateGradientStopCollection(stops, this.gradientOption ? Gamma.StandardRgb : Gamma.Linear, ExtendMode.Clamp);
+                Pair<float, float> diff = CalculateXandYdiff(r, this.gradientAngle);
+                using IBrush gradientBrush = deviceContext.CreateLinearGradientBrush(new Point2Float(r.Center.X - diff.First, r.Center.Y - diff.Second), new Point2Float(r.Center.X + diff.First, r.Center.Y + diff.Second), stopCollection);
+                deviceContext.FillGeometry(textGeometry, gradientBrush);
+            }
+            else if (this.solidFillStyle == 1)
+            {
+                // Cut out: copy transparency in
+                deviceContext.PrimitiveBlend = PrimitiveBlend.Copy;
+                using IBrush transparentBrush = deviceContext.CreateSolidColorBrush((ColorBgra)Color.Transparent);
+                deviceContext.FillGeometry(textGeometry, transparentBrush);
+                deviceContext.PrimitiveBlend = PrimitiveBlend.SourceOver;
+            }
+            else if (this.solidFillStyle == 2 && this.clipboardBitmapSource != null)
+            {
+                ExtendMode extendMode = this.mirror ? ExtendMode.Mirror : ExtendMode.Wrap;
+                using IDeviceBitmap clipboardBitmap = deviceContext.CreateBitmapFromWicBitmap(this.clipboardBitmapSource);
+                using IBitmapBrush imageBrush = deviceContext.CreateBitmapBrush(clipboardBitmap, extendMode, extendMode);
+                imageBrush.Transform = new Matrix3x2Float(this.zoom, 0, 0, this.zoom, r.Left, r.Top);
+                deviceContext.FillGeometry(textGeometry, imageBrush);
+            }
+            else
+            {
+                using IBrush solidBrush = deviceContext.CreateSolidColorBrush(this.solidFillColor);
+                deviceContext.FillGeometry(textGeometry, solidBrush);
+            }
+
+            if (this.outlineSize > 0)
+            {
+                // Default leaves the join to the renderer
+                using IStrokeStyle? strokeStyle = this.outlineJoinStyle == 0 ? null : this.Environment.Direct2DFactory.CreateStrokeStyle(new StrokeStyleProperties
+                {
+                    LineJoin = new[] { LineJoin.Round, LineJoin.Miter, LineJoin.Bevel, LineJoin.MiterOrBevel }[this.outlineJoinStyle - 1],
+                });
+                using IBrush outlineBrush = deviceContext.CreateSolidColorBrush(this.outlineColor);
+                deviceContext.DrawGeometry(textGeometry, outlineBrush, this.outlineSize, strokeStyle);
+            }
         }
 
         private static Pair<float, float> CalculateXandYdiff(RectFloat r, double angle)
