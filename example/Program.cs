@@ -46,7 +46,8 @@ public static class Program
                     BooleanProperty => bool.Parse(pair[1]),
                     Int32Property => Convert.ToInt32(pair[1], pair[1].StartsWith("0x") ? 16 : 10),
                     DoubleProperty => double.Parse(pair[1], CultureInfo.InvariantCulture),
-                    StaticListChoiceProperty choice => choice.ValueChoices.First(value => value.ToString() == pair[1]),
+                    StaticListChoiceProperty choice => choice.ValueChoices.FirstOrDefault(value => value.ToString() == pair[1])
+                        ?? throw new ArgumentException($"{pair[0]} is one of: {string.Join(", ", choice.ValueChoices)}"),
                     TabContainerStateProperty => new TabContainerState(int.Parse(pair[1])),
                     _ => pair[1],
                 };

@@ -133,7 +133,7 @@ public sealed class DeviceContext : IDeviceContext
     public IGradientStopCollection CreateGradientStopCollection(GradientStop[] gradientStops, Gamma colorInterpolationGamma, ExtendMode extendMode) =>
         new GradientStopCollection(gradientStops, colorInterpolationGamma, extendMode);
 
-    // Colours each pixel of the target by where it falls along start to end.
+    // Each pixel's colour is that of where it falls between start and end.
     public IBrush CreateLinearGradientBrush(Point2Float startPoint, Point2Float endPoint, IGradientStopCollection gradientStopCollection)
     {
         var (stops, gamma, extendMode) = (GradientStopCollection)gradientStopCollection;
@@ -157,7 +157,7 @@ public sealed class DeviceContext : IDeviceContext
 
     public IDeviceBitmap CreateBitmapFromWicBitmap(IBitmapSource bitmapSource) => (GdipBitmap)bitmapSource;
 
-    // Tiles the bitmap, with its mirror images beside and below it where the extend mode mirrors.
+    // Mirrored copies go beside and below the bitmap in its tile.
     public IBitmapBrush CreateBitmapBrush(IDeviceBitmap bitmap, ExtendMode extendModeX, ExtendMode extendModeY)
     {
         Bitmap source = ((GdipBitmap)bitmap).Bitmap;
@@ -191,7 +191,7 @@ public sealed class DeviceContext : IDeviceContext
 
     public void Dispose() => this.graphics.Dispose();
 
-    // Mixes the first and last stops at t, clamped to them, in linear light where the gamma is Linear.
+    // Mixes the end stops, in linear light where the gamma is Linear.
     private static Color ColorAt(GradientStop[] stops, Gamma gamma, float t)
     {
         GradientStop from = stops[0], to = stops[^1];

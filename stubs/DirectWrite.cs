@@ -59,11 +59,8 @@ public interface IDirectWriteFactory
 public static class DirectWriteFactoryExtensions
 {
     // The installed font families, each once.
-    public static IEnumerable<string> GetGdiFontMap(this IDirectWriteFactory factory, bool cached)
-    {
-        using var fonts = new InstalledFontCollection();
-        return fonts.Families.Select(family => family.Name).Distinct().ToArray();
-    }
+    public static IEnumerable<string> GetGdiFontMap(this IDirectWriteFactory factory, bool cached) =>
+        new InstalledFontCollection().Families.Select(family => family.Name).Distinct();
 }
 
 public sealed class DirectWriteFactory : IDirectWriteFactory
