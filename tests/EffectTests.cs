@@ -75,7 +75,7 @@ public class EffectTests
         {
             props[PropertyNames.TabContainer].Value = new TabContainerState(tab);
             effect.SetToken(new PropertyBasedEffectConfigToken(props));
-            Assert.Equal(gradient, Field(effect, "MakeGradient"));
+            Assert.Equal(gradient, Field(effect, "makeGradient"));
         }
     }
 

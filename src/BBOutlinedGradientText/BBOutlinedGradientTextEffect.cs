@@ -46,7 +46,7 @@ namespace BBOutlinedGradientTextEffect
         private ColorBgra gradientToColor;
         private bool gradientOption;
         private bool retainBg;
-        private bool MakeGradient;
+        private bool makeGradient;
         private IBitmapSource? clipboardBitmapSource;
 
         public static string StaticName => "Outlined / Gradient Text";
@@ -281,14 +281,14 @@ namespace BBOutlinedGradientTextEffect
             int tabindex = token.GetProperty<TabContainerStateProperty>(PropertyNames.TabContainer).Value.SelectedTabIndex;
             if (tabindex == 2)
             {
-                MakeGradient = false;
+                makeGradient = false;
             }
             if (tabindex == 3)
             {
-                MakeGradient = true;
+                makeGradient = true;
             }
 
-            if (!MakeGradient && solidFillStyle == 2)
+            if (!makeGradient && solidFillStyle == 2)
             {
                 clipboardBitmapSource = Services.GetService<PaintDotNet.AppModel.IClipboardService>().TryGetBitmap();
 
@@ -314,7 +314,7 @@ namespace BBOutlinedGradientTextEffect
             using IGeometry textGeometry = this.Environment.Direct2DFactory.CreateGeometryFromTextLayout(textLayout, new Point2Float(selection.X, selection.Y));
             RectFloat r = textGeometry.GetBounds();
 
-            if (this.MakeGradient)
+            if (this.makeGradient)
             {
                 GradientStop[] stops = { new GradientStop(0, this.gradientFromColor), new GradientStop(1, this.gradientToColor) };
                 using IGradientStopCollection stopCollection = deviceContext.CreateGradientStopCollection(stops, this.gradientOption ? Gamma.StandardRgb : Gamma.Linear, ExtendMode.Clamp);
