@@ -65,7 +65,7 @@ namespace BBOutlinedGradientTextEffect
                 new StringProperty(PropertyNames.text2Render, "Enter text here", 32767),
             };
 
-            string[] fontnames = DirectWriteFactoryExtensions.GetGdiFontMap(Services.GetService<IDirectWriteFactory>(), true)
+            string[] fontnames = Services.GetService<IDirectWriteFactory>().GetGdiFontMap(true)
                 .Order()
                 .ToArray();
             int defaultFontIndex = Array.FindIndex(fontnames, (ff) => ff.Equals("Arial", StringComparison.OrdinalIgnoreCase));
