@@ -58,7 +58,6 @@ public interface IDirectWriteFactory
 
 public static class DirectWriteFactoryExtensions
 {
-    // The installed font families, each once.
     public static IEnumerable<string> GetGdiFontMap(this IDirectWriteFactory factory, bool cached) =>
         new InstalledFontCollection().Families.Select(family => family.Name).Distinct();
 }
