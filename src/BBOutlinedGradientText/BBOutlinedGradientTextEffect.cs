@@ -288,7 +288,7 @@ namespace BBOutlinedGradientTextEffect
                 makeGradient = true;
             }
 
-            if (!makeGradient && solidFillStyle == 2)
+            if (!makeGradient && solidFillStyle == (byte)solidFillStyleOptions.FillOptionClipboard)
             {
                 clipboardBitmapSource = Services.GetService<PaintDotNet.AppModel.IClipboardService>().TryGetBitmap();
 
@@ -322,15 +322,14 @@ namespace BBOutlinedGradientTextEffect
                 using IBrush gradientBrush = deviceContext.CreateLinearGradientBrush(new Point2Float(r.Center.X - diff.First, r.Center.Y - diff.Second), new Point2Float(r.Center.X + diff.First, r.Center.Y + diff.Second), stopCollection);
                 deviceContext.FillGeometry(textGeometry, gradientBrush);
             }
-            else if (this.solidFillStyle == 1)
+            else if (this.solidFillStyle == (byte)solidFillStyleOptions.FillOptionTransparent)
             {
-                // Cut out: copy transparency in
                 deviceContext.PrimitiveBlend = PrimitiveBlend.Copy;
                 using IBrush transparentBrush = deviceContext.CreateSolidColorBrush((ColorBgra)Color.Transparent);
                 deviceContext.FillGeometry(textGeometry, transparentBrush);
                 deviceContext.PrimitiveBlend = PrimitiveBlend.SourceOver;
             }
-            else if (this.solidFillStyle == 2 && this.clipboardBitmapSource != null)
+            else if (this.solidFillStyle == (byte)solidFillStyleOptions.FillOptionClipboard && this.clipboardBitmapSource != null)
             {
                 ExtendMode extendMode = this.mirror ? ExtendMode.Mirror : ExtendMode.Wrap;
                 using IDeviceBitmap clipboardBitmap = deviceContext.CreateBitmapFromWicBitmap(this.clipboardBitmapSource);
@@ -347,7 +346,7 @@ namespace BBOutlinedGradientTextEffect
             if (this.outlineSize > 0)
             {
                 // Default leaves the join to the renderer
-                using IStrokeStyle? strokeStyle = this.outlineJoinStyle == 0 ? null : this.Environment.Direct2DFactory.CreateStrokeStyle(new StrokeStyleProperties
+                using IStrokeStyle? strokeStyle = this.outlineJoinStyle == (byte)outlineJoinStyleOptions.FillOptionDefault ? null : this.Environment.Direct2DFactory.CreateStrokeStyle(new StrokeStyleProperties
                 {
                     LineJoin = new[] { LineJoin.Round, LineJoin.Miter, LineJoin.Bevel, LineJoin.MiterOrBevel }[this.outlineJoinStyle - 1],
                 });
